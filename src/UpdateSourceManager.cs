@@ -472,13 +472,13 @@ namespace VpnClient2
         {
             int timeout = IsWebSource(source) ? options.WebTimeoutMilliseconds : options.NasTimeoutMilliseconds;
             Task<SourceCheckResult> task = Task.Run(() => CheckSource(source, exeFileName, stagingRoot, index, options));
-            if (!task.Wait(timeout))
-            {
-                return SourceCheckResult.Skip("timeout after " + timeout + " ms");
-            }
-
             try
             {
+                if (!task.Wait(timeout))
+                {
+                    return SourceCheckResult.Skip("timeout after " + timeout + " ms");
+                }
+
                 return task.Result;
             }
             catch (Exception ex)
