@@ -56,7 +56,7 @@ namespace VpnClient2
                     ? ReadDisplayVersion(runtimeExe)
                     : appVersion;
                 // Only the runtime and setup executables are counted. Missing files add nothing.
-                int estimatedSizeKb = CalculateEstimatedSizeKb(new string[] { runtimeExe, setupExe });
+                int estimatedSizeKb = CalculateEstimatedSizeKb(runtimeExe, setupExe);
 
                 // CreateSubKey also opens an existing key, so repeated calls overwrite the values
                 // in place.
