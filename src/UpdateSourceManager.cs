@@ -798,7 +798,7 @@ namespace VpnClient2
 
                 byte[] dosHeader = new byte[2];
                 stream.Read(dosHeader, 0, 2);
-                if (dosHeader[0] != (byte)'M' || dosHeader[1] != (byte)'Z')
+                if (dosHeader[0] != 'M' || dosHeader[1] != 'Z')
                 {
                     return false;
                 }
@@ -815,7 +815,7 @@ namespace VpnClient2
                 stream.Position = peOffset;
                 byte[] pe = new byte[4];
                 stream.Read(pe, 0, 4);
-                return pe[0] == (byte)'P' && pe[1] == (byte)'E' && pe[2] == 0 && pe[3] == 0;
+                return pe[0] == 'P' && pe[1] == 'E' && pe[2] == 0 && pe[3] == 0;
             }
         }
 
