@@ -162,7 +162,7 @@ namespace VpnClient2
             Version version;
             if (Version.TryParse(versionText, out version) && version.Revision == 0 && version.Build >= 0)
             {
-                return version.Major.ToString() + "." + version.Minor.ToString() + "." + version.Build.ToString();
+                return version.Major + "." + version.Minor + "." + version.Build;
             }
 
             return versionText;
