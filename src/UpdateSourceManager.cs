@@ -718,8 +718,7 @@ namespace VpnClient2
 
                 if (path.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
                 {
-                    string currentFileName = Path.GetFileName(uri.LocalPath);
-                    if (string.Equals(currentFileName, exeFileName, StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(Path.GetFileName(uri.LocalPath), exeFileName, StringComparison.OrdinalIgnoreCase))
                     {
                         return path;
                     }
